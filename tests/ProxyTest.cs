@@ -9,7 +9,7 @@ using Xunit;
 public class ProxyTest
 {
     const string Site = "http://127.0.0.1:8080/proxy";
-    static readonly string Upstream = Uri.EscapeDataString("http://127.0.0.1:8091/?");
+    static readonly string Relay = Site + "?" + Uri.EscapeDataString("http://127.0.0.1:8091/?");
     static string seenContentType, seenReferer;
 
     static ProxyTest()
@@ -36,10 +36,10 @@ public class ProxyTest
     public void GetBringsBackTheReplyAndMarksNonTextNoCache()
     {
         var client = new WebClient();
-        Assert.Equal("GET ", client.DownloadString(Site + "?" + Upstream + "text/plain"));
+        Assert.Equal("GET ", client.DownloadString(Relay + "text/plain"));
         Assert.DoesNotContain("no-cache", client.ResponseHeaders["Cache-Control"] ?? "");
 
-        Assert.Equal("GET ", client.DownloadString(Site + "?" + Upstream + "image/png"));
+        Assert.Equal("GET ", client.DownloadString(Relay + "image/png"));
         Assert.Equal("image/png", client.ResponseHeaders["Content-Type"]);
         Assert.Contains("no-cache", client.ResponseHeaders["Cache-Control"]);
     }
@@ -50,7 +50,7 @@ public class ProxyTest
         var client = new WebClient();
         client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
         client.Headers["Referer"] = "http://127.0.0.1:8080/form";
-        Assert.Equal("POST a=1&b=2", client.UploadString(Site + "?" + Upstream + "text/plain", "a=1&b=2"));
+        Assert.Equal("POST a=1&b=2", client.UploadString(Relay + "text/plain", "a=1&b=2"));
         Assert.Equal("application/x-www-form-urlencoded", seenContentType);
         Assert.Equal("http://127.0.0.1:8080/form", seenReferer);
     }
