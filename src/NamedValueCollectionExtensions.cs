@@ -10,7 +10,7 @@ public static class NamedValueCollectionExtensions
     }
     public static IEnumerable<KeyValuePair<string, string>> AsKeyValuePairs(this IEnumerable<KeyValuePair<string, string[]>> that)
     {
-        return that.SelectMany(item => item.Value.Select(value => new KeyValuePair<string, string>(item.Key, value)));
+        return that.SelectMany(item => (item.Value ?? new string[] { null }).Select(value => new KeyValuePair<string, string>(item.Key, value)));
     }
     public static NameValueCollection ToNameValueCollection(this IEnumerable<KeyValuePair<string, string[]>> that)
     {
