@@ -16,6 +16,7 @@ public class ProxyTest
     {
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:8091/");
+        listener.Prefixes.Add("http://localhost:8091/");
         listener.Start();
         Task.Run(() =>
         {
@@ -60,5 +61,13 @@ public class ProxyTest
     {
         var error = Assert.Throws<WebException>(() => new WebClient().DownloadString(Site));
         Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)error.Response).StatusCode);
+    }
+
+    [Fact]
+    public void HostNotListedInWebConfigAnswers403()
+    {
+        var error = Assert.Throws<WebException>(() =>
+            new WebClient().DownloadString(Site + "?" + Uri.EscapeDataString("http://localhost:8091/?text/plain")));
+        Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)error.Response).StatusCode);
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Web;
+using System.Web.Configuration;
 
 namespace totem.office365.addin.vstoWeb
 {
@@ -18,6 +19,11 @@ namespace totem.office365.addin.vstoWeb
             try {
                 url = Uri.UnescapeDataString(context.Request.QueryString.ToString());
                 var uri = new Uri(url);
+                if (Array.IndexOf((WebConfigurationManager.AppSettings["proxyHosts"] ?? "").Split(','), uri.Authority) < 0)
+                {
+                    outResponse.StatusCode = 403;
+                    return;
+                }
 
                 if (sysProxy == null)
                 {
@@ -28,7 +34,7 @@ namespace totem.office365.addin.vstoWeb
                 var request = (HttpWebRequest) WebRequest.Create(uri);
                 request.Method = context.Request.HttpMethod;
                 request.ContentLength = context.Request.InputStream.Length;
-                request.Headers.Add("Authorization", "Bearer YOUR_ACCESS_TOKEN");
+                request.Headers.Add("Authorization", "Bearer " + WebConfigurationManager.AppSettings["proxyToken"]);
 
                 request.Proxy = null;
                 request.Proxy = sysProxy;
@@ -41,7 +47,7 @@ namespace totem.office365.addin.vstoWeb
                 {
                     if (context.Request.UrlReferrer != null)
                         request.Referer = context.Request.UrlReferrer.ToString();
-                    request.ContentType = "application/x-www-form-urlencoded";
+                    request.ContentType = context.Request.ContentType;
                     using (var requestStream = request.GetRequestStream())
                     {
                         context.Request.InputStream.CopyTo(requestStream);
