@@ -57,17 +57,11 @@ public class ProxyTest
     }
 
     [Fact]
-    public void NoUrlAnswers500()
+    public void NoUrlAnswers500AndAHostNotListedInWebConfig403()
     {
-        var error = Assert.Throws<WebException>(() => new WebClient().DownloadString(Site));
-        Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)error.Response).StatusCode);
-    }
-
-    [Fact]
-    public void HostNotListedInWebConfigAnswers403()
-    {
-        var error = Assert.Throws<WebException>(() =>
-            new WebClient().DownloadString(Site + "?" + Uri.EscapeDataString("http://localhost:8091/?text/plain")));
-        Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)error.Response).StatusCode);
+        Func<string, HttpStatusCode> status = url =>
+            ((HttpWebResponse)Assert.Throws<WebException>(() => new WebClient().DownloadString(url)).Response).StatusCode;
+        Assert.Equal(HttpStatusCode.InternalServerError, status(Site));
+        Assert.Equal(HttpStatusCode.Forbidden, status(Site + "?" + Uri.EscapeDataString("http://localhost:8091/?text/plain")));
     }
 }
