@@ -36,7 +36,6 @@ namespace totem.office365.addin.vstoWeb
                 request.ContentLength = context.Request.InputStream.Length;
                 request.Headers.Add("Authorization", "Bearer " + WebConfigurationManager.AppSettings["proxyToken"]);
 
-                request.Proxy = null;
                 request.Proxy = sysProxy;
                 if (request.Proxy != null)
                 {
